@@ -139,6 +139,78 @@ namespace SolFS
 				CheckClosed();
 				return m_Position;
 			}
+			set
+			{
+				Seek(value, System.IO.SeekOrigin.Begin);
+			}
+		}
+
+		public unsafe override long Length
+		{
+			get
+			{
+				CheckClosed();
+				ulong size;
+				Module1.hm(Module1.StorageGetFileSizeLong(m_Stream, &size));
+				return (long)size;
+			}
+		}
+
+		public unsafe override int Read(byte[] buffer, int offset, int count)
+		{
+			CheckClosed();
+			GrowBuffer(count);
+			uint read;
+			Module1.hm(Module1.StorageReadFile(m_Stream, m_Buffer, (uint)count, &read));
+			Marshal.Copy((IntPtr)m_Buffer, buffer, offset, (int)read);
+			m_Position += read;
+			return (int)read;
+		}
+
+		public unsafe override void Write(byte[] buffer, int offset, int count)
+		{
+			CheckClosed();
+			GrowBuffer(count);
+			Marshal.Copy(buffer, offset, (IntPtr)m_Buffer, count);
+			Module1.hm(Module1.StorageWriteFile(m_Stream, m_Buffer, (uint)count));
+			m_Position += count;
+		}
+
+		public unsafe override long Seek(long offset, System.IO.SeekOrigin origin)
+		{
+			CheckClosed();
+			long position;
+			Module1.hm(Module1.StorageSeekFileLong(m_Stream, offset, (ushort)origin, &position));
+			m_Position = position;
+			return position;
+		}
+
+		private unsafe void GrowBuffer(int count)
+		{
+			if (count > m_BufferSize)
+			{
+				Module1.free(m_Buffer);
+				m_Buffer = Module1.malloc(count);
+				m_BufferSize = count;
+			}
+		}
+
+		private unsafe void InternalCreate(SolFSStorage storage, string fileName, bool create, bool openExisting, bool overwrite, bool readEnabled, bool writeEnabled, bool shareDenyRead, bool shareDenyWrite, string password, uint encryption, int reseved, SolFSCompression compression, uint compressionLevel, ushort pagesPerCluster)
+		{
+			void* stream;
+			Module1.hm(Module1.StorageCreateFile(storage.Handle, fileName, create, openExisting, overwrite, readEnabled, writeEnabled, shareDenyRead, shareDenyWrite, password, encryption, compression, compressionLevel, &stream));
+			m_Storage = storage;
+			m_Stream = stream;
+			m_CanRead = readEnabled;
+			m_CanWrite = writeEnabled;
+		}
+
+		private void CheckClosed()
+		{
+			if (m_Closed)
+			{
+				throw new ObjectDisposedException(GetType().Name);
+			}
 		}
 
 		public void ip()

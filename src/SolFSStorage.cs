@@ -1,0 +1,57 @@
+namespace SolFS
+{
+	/// <summary>
+	/// One storage file on disk that holds many named files. The event delegate types are declared
+	/// for it, but nothing raises them.
+	/// </summary>
+	public class SolFSStorage
+	{
+		private unsafe void* m_Handle;
+
+		public string FileName { get; set; }
+
+		public SolFSCompression Compression { get; set; }
+
+		public int CompressionLevel { get; set; }
+
+		public string FilesPassword { get; set; } = "";
+
+		public SolFSEncryption FilesEncryption { get; set; }
+
+		public unsafe bool Active
+		{
+			get
+			{
+				return m_Handle != null;
+			}
+		}
+
+		public bool Closed { get; private set; }
+
+		internal unsafe void* Handle
+		{
+			get
+			{
+				return m_Handle;
+			}
+		}
+
+		public unsafe void Open(StorageOpenMode openMode)
+		{
+			void* handle;
+			Module1.hm(Module1.StorageOpen(FileName, (int)openMode, &handle));
+			m_Handle = handle;
+			Closed = false;
+		}
+
+		public unsafe void Close()
+		{
+			if (m_Handle != null)
+			{
+				Module1.hm(Module1.StorageClose(m_Handle));
+				m_Handle = null;
+			}
+			Closed = true;
+		}
+	}
+}
