@@ -1,12 +1,11 @@
 namespace SolFS
 {
 	/// <summary>
-	/// One storage file on disk that holds many named files. The event delegate types are declared
-	/// for it, but nothing raises them.
+	/// One file on disk that holds many named files. Nothing raises the event delegate types.
 	/// </summary>
 	public class SolFSStorage
 	{
-		private unsafe void* m_Handle;
+		internal unsafe void* m_Handle;
 
 		public string FileName { get; set; }
 
@@ -27,14 +26,6 @@ namespace SolFS
 		}
 
 		public bool Closed { get; private set; }
-
-		internal unsafe void* Handle
-		{
-			get
-			{
-				return m_Handle;
-			}
-		}
 
 		public unsafe void Open(StorageOpenMode openMode)
 		{

@@ -198,7 +198,7 @@ namespace SolFS
 		private unsafe void InternalCreate(SolFSStorage storage, string fileName, bool create, bool openExisting, bool overwrite, bool readEnabled, bool writeEnabled, bool shareDenyRead, bool shareDenyWrite, string password, uint encryption, int reseved, SolFSCompression compression, uint compressionLevel, ushort pagesPerCluster)
 		{
 			void* stream;
-			Module1.hm(Module1.StorageCreateFile(storage.Handle, fileName, create, openExisting, overwrite, readEnabled, writeEnabled, shareDenyRead, shareDenyWrite, password, encryption, compression, compressionLevel, &stream));
+			Module1.hm(Module1.StorageCreateFile(storage.m_Handle, fileName, create, openExisting, overwrite, readEnabled, writeEnabled, shareDenyRead, shareDenyWrite, password, encryption, compression, compressionLevel, &stream));
 			m_Storage = storage;
 			m_Stream = stream;
 			m_CanRead = readEnabled;

@@ -20,9 +20,9 @@ public class StreamTests : IDisposable
 		return storage;
 	}
 
-	private static SolFSStream Stream(SolFSStorage storage, bool createNew, bool readEnabled = true, bool writeEnabled = true)
+	private static SolFSStream Stream(SolFSStorage storage, bool createNew, string password = "", bool readEnabled = true, bool writeEnabled = true)
 	{
-		return new SolFSStream(storage, "a.txt", createNew, readEnabled, writeEnabled, false, false, "", SolFSEncryption.ecNoEncryption, 0);
+		return new SolFSStream(storage, "a.txt", createNew, readEnabled, writeEnabled, false, false, password, SolFSEncryption.ecNoEncryption, 0);
 	}
 
 	private static string ReadAll(SolFSStream stream)
@@ -32,8 +32,7 @@ public class StreamTests : IDisposable
 
 	private static void Write(SolFSStream stream, string text)
 	{
-		byte[] bytes = Encoding.UTF8.GetBytes(text);
-		stream.Write(bytes, 0, bytes.Length);
+		stream.Write(Encoding.UTF8.GetBytes(text));
 	}
 
 	[Fact]
@@ -50,19 +49,6 @@ public class StreamTests : IDisposable
 		storage = Open(StorageOpenMode.somCreateAlways);
 		Assert.Throws<IOException>(() => Stream(storage, false));
 		storage.Close();
-	}
-
-	[Fact]
-	public void WrittenFileReadsBackAfterReopen()
-	{
-		SolFSStorage storage = Open();
-		Assert.Throws<IOException>(() => Stream(storage, false));
-		SolFSStream stream = Stream(storage, true);
-		Write(stream, "hello world");
-		stream.Close();
-		storage.Close();
-		storage = Open(StorageOpenMode.somOpenExisting);
-		Assert.Equal("hello world", ReadAll(Stream(storage, false)));
 	}
 
 	[Fact]
@@ -89,24 +75,51 @@ public class StreamTests : IDisposable
 	}
 
 	[Fact]
-	public void TwoArgumentConstructorOpensOrCreates()
+	public void TwoArgumentConstructorUsesTheStorageSettings()
 	{
 		SolFSStorage storage = Open();
+		storage.FilesPassword = "pw";
+		storage.FilesEncryption = SolFSEncryption.ecAES256_SHA256;
+		storage.Compression = SolFSCompression.crZLib;
+		storage.CompressionLevel = 9;
 		SolFSStream stream = new SolFSStream(storage, "a.txt");
-		Write(stream, "kept");
+		Write(stream, new string('k', 500));
 		stream.Close();
-		Assert.Equal("kept", ReadAll(new SolFSStream(storage, "a.txt")));
+		Assert.Equal(new string('k', 500), ReadAll(new SolFSStream(storage, "a.txt")));
+		storage.Close();
+		Assert.DoesNotContain("kkk", StorageText(), StringComparison.Ordinal);
+		Assert.True(new FileInfo(m_Path).Length < 200);
+	}
+
+	[Fact]
+	public void SharingDeniesOtherOpens()
+	{
+		SolFSStorage storage = Open();
+		SolFSStream first = new SolFSStream(storage, "a.txt");
+		Assert.Throws<IOException>(() => Stream(storage, false));
+		first.Close();
+		Stream(storage, false);
+		Stream(storage, false);
+		Assert.Throws<IOException>(() => new SolFSStream(storage, "a.txt"));
+	}
+
+	[Fact]
+	public void UnsupportedValuesAreRefused()
+	{
+		SolFSStorage storage = Open();
+		Assert.Contains("not supported", Assert.Throws<IOException>(() => Create(storage, SolFSEncryption.ecCustom256, SolFSCompression.crNoCompression)).Message);
+		Assert.Throws<IOException>(() => Create(storage, SolFSEncryption.ecNoEncryption, SolFSCompression.crUnknown));
 	}
 
 	[Fact]
 	public void DisabledReadAndWriteAreRefused()
 	{
 		SolFSStorage storage = Open();
-		SolFSStream stream = Stream(storage, true, false, true);
+		SolFSStream stream = Stream(storage, true, "", false);
 		Assert.False(stream.CanRead);
 		Assert.Throws<IOException>(() => stream.ReadByte());
 		stream.Close();
-		stream = Stream(storage, false, true, false);
+		stream = Stream(storage, false, "", true, false);
 		Assert.False(stream.CanWrite);
 		Assert.Throws<IOException>(() => stream.WriteByte(1));
 		Assert.Throws<IOException>(() => stream.SetLength(0));
@@ -124,5 +137,46 @@ public class StreamTests : IDisposable
 		Assert.Throws<ObjectDisposedException>(() => stream.Position);
 		storage = Open();
 		Assert.Equal("saved", ReadAll(Stream(storage, false)));
+	}
+
+	private string StorageText()
+	{
+		return Encoding.Latin1.GetString(File.ReadAllBytes(m_Path));
+	}
+
+	private static SolFSStream Create(SolFSStorage storage, SolFSEncryption encryption, SolFSCompression compression, string password = "secret")
+	{
+		return new SolFSStream(storage, "a.txt", true, true, true, false, false, password, encryption, 0, compression, 0, 16);
+	}
+
+	[Theory]
+	[InlineData(SolFSEncryption.ecAES256_SHA256, SolFSCompression.crNoCompression)]
+	[InlineData(SolFSEncryption.ecAES256_HMAC256, SolFSCompression.crZLib)]
+	[InlineData(SolFSEncryption.ecNoEncryption, SolFSCompression.crRLE)]
+	[InlineData(SolFSEncryption.ecNoEncryption, SolFSCompression.crNoCompression)]
+	public void FilesAreStoredAsTheirSettingsSay(SolFSEncryption encryption, SolFSCompression compression)
+	{
+		string text = "plain text " + new string('z', 300);
+		SolFSStorage storage = Open();
+		SolFSStream stream = Create(storage, encryption, compression);
+		Write(stream, text);
+		stream.Close();
+		storage.Close();
+		Assert.Equal(encryption == SolFSEncryption.ecNoEncryption && compression == SolFSCompression.crNoCompression, StorageText().Contains("plain text", StringComparison.Ordinal));
+		Assert.Equal(compression == SolFSCompression.crNoCompression, new FileInfo(m_Path).Length > text.Length);
+		storage = Open();
+		if (encryption != SolFSEncryption.ecNoEncryption)
+		{
+			Assert.Throws<IOException>(() => Stream(storage, false, "wrong"));
+		}
+		Assert.Equal(text, ReadAll(Stream(storage, false, "secret")));
+	}
+
+	[Fact]
+	public void WrongPasswordIsRefused()
+	{
+		SolFSStorage storage = Open();
+		Create(storage, SolFSEncryption.ecAES256_HMAC256, SolFSCompression.crNoCompression);
+		Assert.Throws<IOException>(() => Stream(storage, false, "wrong"));
 	}
 }
