@@ -35,6 +35,16 @@ public class StreamTests : IDisposable
 		stream.Write(Encoding.UTF8.GetBytes(text));
 	}
 
+	private string StorageText()
+	{
+		return Encoding.Latin1.GetString(File.ReadAllBytes(m_Path));
+	}
+
+	private static SolFSStream Create(SolFSStorage storage, SolFSEncryption encryption, SolFSCompression compression)
+	{
+		return new SolFSStream(storage, "a.txt", true, true, true, false, false, "secret", encryption, 0, compression, 0, 16);
+	}
+
 	[Fact]
 	public void OpenModesBehaveAsNamed()
 	{
@@ -137,16 +147,6 @@ public class StreamTests : IDisposable
 		Assert.Throws<ObjectDisposedException>(() => stream.Position);
 		storage = Open();
 		Assert.Equal("saved", ReadAll(Stream(storage, false)));
-	}
-
-	private string StorageText()
-	{
-		return Encoding.Latin1.GetString(File.ReadAllBytes(m_Path));
-	}
-
-	private static SolFSStream Create(SolFSStorage storage, SolFSEncryption encryption, SolFSCompression compression, string password = "secret")
-	{
-		return new SolFSStream(storage, "a.txt", true, true, true, false, false, password, encryption, 0, compression, 0, 16);
 	}
 
 	[Theory]
