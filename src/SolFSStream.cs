@@ -187,7 +187,7 @@ namespace SolFS
 
 		private unsafe void GrowBuffer(int count)
 		{
-			if (count > m_BufferSize)
+			if (count > m_BufferSize || m_Buffer == null)
 			{
 				Module1.free(m_Buffer);
 				m_Buffer = Module1.malloc(count);

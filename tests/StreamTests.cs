@@ -66,6 +66,7 @@ public class StreamTests : IDisposable
 	{
 		SolFSStorage storage = Open();
 		SolFSStream stream = Stream(storage, true);
+		Write(stream, "");
 		Write(stream, "0123456789");
 		Assert.Equal(4, stream.Seek(-6, SeekOrigin.End));
 		Assert.Equal(6, stream.Seek(2, SeekOrigin.Current));
