@@ -23,19 +23,17 @@ namespace SolFS
 
 		public SolFSStream(SolFSStorage storage, string fileName, [MarshalAs(UnmanagedType.U1)] bool createNew, [MarshalAs(UnmanagedType.U1)] bool readEnabled, [MarshalAs(UnmanagedType.U1)] bool writeEnabled, [MarshalAs(UnmanagedType.U1)] bool shareDenyRead, [MarshalAs(UnmanagedType.U1)] bool shareDenyWrite, string password, SolFSEncryption encryption, int reseved)
 		{
-			byte b = (byte)((!createNew) ? 1u : 0u);
 			// The flag after createNew is its negation, and createNew is passed a second time
 			// after it. The call also uses the storage's compression settings and 16 pages per
 			// cluster.
-			InternalCreate(storage, fileName, createNew, b != 0, createNew, readEnabled, writeEnabled, shareDenyRead, shareDenyWrite, password, (uint)encryption, reseved, storage.Compression, (uint)storage.CompressionLevel, 16);
+			InternalCreate(storage, fileName, createNew, !createNew, createNew, readEnabled, writeEnabled, shareDenyRead, shareDenyWrite, password, (uint)encryption, reseved, storage.Compression, (uint)storage.CompressionLevel, 16);
 		}
 
 		public SolFSStream(SolFSStorage storage, string fileName, [MarshalAs(UnmanagedType.U1)] bool createNew, [MarshalAs(UnmanagedType.U1)] bool readEnabled, [MarshalAs(UnmanagedType.U1)] bool writeEnabled, [MarshalAs(UnmanagedType.U1)] bool shareDenyRead, [MarshalAs(UnmanagedType.U1)] bool shareDenyWrite, string password, SolFSEncryption encryption, int reseved, SolFSCompression compression, int compressionLevel, short pagesPerCluster)
 		{
-			byte b = (byte)((!createNew) ? 1u : 0u);
 			// Same flag mapping as above, but compression, level and pages per cluster come from
 			// the caller. pagesPerCluster is narrowed to ushort, so negative values wrap.
-			InternalCreate(storage, fileName, createNew, b != 0, createNew, readEnabled, writeEnabled, shareDenyRead, shareDenyWrite, password, (uint)encryption, reseved, compression, (uint)compressionLevel, (ushort)pagesPerCluster);
+			InternalCreate(storage, fileName, createNew, !createNew, createNew, readEnabled, writeEnabled, shareDenyRead, shareDenyWrite, password, (uint)encryption, reseved, compression, (uint)compressionLevel, (ushort)pagesPerCluster);
 		}
 
 		public SolFSStream(SolFSStorage storage, string fileName)
