@@ -75,13 +75,11 @@ namespace SolFS
 			// A second Close does nothing.
 			if (!m_Closed)
 			{
-				SolFSStorage solFSStorage = m_Storage;
-				if (solFSStorage != null)
+				if (m_Storage != null)
 				{
-					SolFSStorage solFSStorage2 = solFSStorage;
 					// The native close only runs while the owning storage is open and active. In
 					// every case the handle is dropped, so it is never closed twice.
-					if (!solFSStorage2.Closed && solFSStorage2.Active)
+					if (!m_Storage.Closed && m_Storage.Active)
 					{
 						Module1.hm(Module1.StorageCloseFile(m_Stream));
 					}
@@ -89,10 +87,9 @@ namespace SolFS
 				m_Storage = null;
 				m_Stream = null;
 				// The buffer is freed here whether or not the storage was still open.
-				byte* buffer = m_Buffer;
-				if (buffer != null)
+				if (m_Buffer != null)
 				{
-					Module1.free(buffer);
+					Module1.free(m_Buffer);
 					m_Buffer = null;
 				}
 				m_Closed = true;
