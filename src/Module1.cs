@@ -45,7 +45,7 @@ namespace SolFS
 			public bool Read, Write, DenyRead, DenyWrite;
 		}
 
-		public static void hm(int result)
+		public static void CheckResult(int result)
 		{
 			if (result != 0)
 			{

@@ -30,7 +30,7 @@ namespace SolFS
 		public unsafe void Open(StorageOpenMode openMode)
 		{
 			void* handle;
-			Module1.hm(Module1.StorageOpen(FileName, (int)openMode, &handle));
+			Module1.CheckResult(Module1.StorageOpen(FileName, (int)openMode, &handle));
 			m_Handle = handle;
 			Closed = false;
 		}
@@ -39,7 +39,7 @@ namespace SolFS
 		{
 			if (m_Handle != null)
 			{
-				Module1.hm(Module1.StorageClose(m_Handle));
+				Module1.CheckResult(Module1.StorageClose(m_Handle));
 				m_Handle = null;
 			}
 			Closed = true;
