@@ -30,7 +30,7 @@ namespace SolFS
 		public unsafe void Open(StorageOpenMode openMode)
 		{
 			void* handle;
-			Module1.CheckResult(Module1.StorageOpen(FileName, (int)openMode, &handle));
+			StorageEngine.CheckResult(StorageEngine.StorageOpen(FileName, (int)openMode, &handle));
 			m_Handle = handle;
 			Closed = false;
 		}
@@ -39,7 +39,7 @@ namespace SolFS
 		{
 			if (m_Handle != null)
 			{
-				Module1.CheckResult(Module1.StorageClose(m_Handle));
+				StorageEngine.CheckResult(StorageEngine.StorageClose(m_Handle));
 				m_Handle = null;
 			}
 			Closed = true;

@@ -61,13 +61,13 @@ namespace SolFS
 		{
 			CheckClosed();
 			// A negative value is cast to ulong and becomes a very large size.
-			Module1.CheckResult(Module1.StorageSetFileSizeLong(m_Stream, (ulong)value));
+			StorageEngine.CheckResult(StorageEngine.StorageSetFileSizeLong(m_Stream, (ulong)value));
 		}
 
 		public unsafe override void Flush()
 		{
 			CheckClosed();
-			Module1.CheckResult(Module1.StorageFlushFile(m_Stream));
+			StorageEngine.CheckResult(StorageEngine.StorageFlushFile(m_Stream));
 		}
 
 		public unsafe override void Close()
@@ -81,7 +81,7 @@ namespace SolFS
 					// every case the handle is dropped, so it is never closed twice.
 					if (!m_Storage.Closed && m_Storage.Active)
 					{
-						Module1.CheckResult(Module1.StorageCloseFile(m_Stream));
+						StorageEngine.CheckResult(StorageEngine.StorageCloseFile(m_Stream));
 					}
 				}
 				m_Storage = null;
@@ -89,7 +89,7 @@ namespace SolFS
 				// The buffer is freed here whether or not the storage was still open.
 				if (m_Buffer != null)
 				{
-					Module1.free(m_Buffer);
+					StorageEngine.free(m_Buffer);
 					m_Buffer = null;
 				}
 				m_Closed = true;
@@ -146,7 +146,7 @@ namespace SolFS
 			{
 				CheckClosed();
 				ulong size;
-				Module1.CheckResult(Module1.StorageGetFileSizeLong(m_Stream, &size));
+				StorageEngine.CheckResult(StorageEngine.StorageGetFileSizeLong(m_Stream, &size));
 				return (long)size;
 			}
 		}
@@ -156,7 +156,7 @@ namespace SolFS
 			CheckClosed();
 			GrowBuffer(count);
 			uint read;
-			Module1.CheckResult(Module1.StorageReadFile(m_Stream, m_Buffer, (uint)count, &read));
+			StorageEngine.CheckResult(StorageEngine.StorageReadFile(m_Stream, m_Buffer, (uint)count, &read));
 			Marshal.Copy((IntPtr)m_Buffer, buffer, offset, (int)read);
 			m_Position += read;
 			return (int)read;
@@ -167,7 +167,7 @@ namespace SolFS
 			CheckClosed();
 			GrowBuffer(count);
 			Marshal.Copy(buffer, offset, (IntPtr)m_Buffer, count);
-			Module1.CheckResult(Module1.StorageWriteFile(m_Stream, m_Buffer, (uint)count));
+			StorageEngine.CheckResult(StorageEngine.StorageWriteFile(m_Stream, m_Buffer, (uint)count));
 			m_Position += count;
 		}
 
@@ -175,7 +175,7 @@ namespace SolFS
 		{
 			CheckClosed();
 			long position;
-			Module1.CheckResult(Module1.StorageSeekFileLong(m_Stream, offset, (ushort)origin, &position));
+			StorageEngine.CheckResult(StorageEngine.StorageSeekFileLong(m_Stream, offset, (ushort)origin, &position));
 			m_Position = position;
 			return position;
 		}
@@ -184,8 +184,8 @@ namespace SolFS
 		{
 			if (count > m_BufferSize || m_Buffer == null)
 			{
-				Module1.free(m_Buffer);
-				m_Buffer = Module1.malloc(count);
+				StorageEngine.free(m_Buffer);
+				m_Buffer = StorageEngine.malloc(count);
 				m_BufferSize = count;
 			}
 		}
@@ -193,7 +193,7 @@ namespace SolFS
 		private unsafe void InternalCreate(SolFSStorage storage, string fileName, bool create, bool openExisting, bool overwrite, bool readEnabled, bool writeEnabled, bool shareDenyRead, bool shareDenyWrite, string password, uint encryption, int reseved, SolFSCompression compression, uint compressionLevel, ushort pagesPerCluster)
 		{
 			void* stream;
-			Module1.CheckResult(Module1.StorageCreateFile(storage.m_Handle, fileName, create, openExisting, overwrite, readEnabled, writeEnabled, shareDenyRead, shareDenyWrite, password, encryption, compression, compressionLevel, &stream));
+			StorageEngine.CheckResult(StorageEngine.StorageCreateFile(storage.m_Handle, fileName, create, openExisting, overwrite, readEnabled, writeEnabled, shareDenyRead, shareDenyWrite, password, encryption, compression, compressionLevel, &stream));
 			m_Storage = storage;
 			m_Stream = stream;
 			m_CanRead = readEnabled;

@@ -15,7 +15,7 @@ namespace SolFS
 	/// stay in memory and are written back by a flush or a close. Each function returns 0 or an error
 	/// code, an index into s_Errors.
 	/// </summary>
-	internal static unsafe class Module1
+	internal static unsafe class StorageEngine
 	{
 		private static readonly string[] s_Errors = { null, "No such file", "The file exists", "Access denied", "Sharing violation", "Wrong password", "Value not supported", "Invalid argument", "Storage file I/O error" };
 
